@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Management;
 using System.ServiceProcess;
+using System.Threading;
 using Microsoft.Win32;
 
 namespace TelsaVia {
@@ -108,4 +109,43 @@ namespace TelsaVia {
         public List<ProcLoad> Top = new List<ProcLoad>();
     }
 
+    // ---------- PawnIO driver ----------
+    // The sensor library needs the PawnIO driver for CPU and board sensors; the report says why
+    // they are blank when it is missing or stopped.
+    class PawnCheck {
+        public volatile string Installed = "";   // version text, "" = not installed
+        public volatile bool Running, CheckedOnce;
+        volatile bool running;
+
+        public void Start() {
+            running = true;
+            new Thread(() => {
+                while (running) {
+                    Check();
+                    // Again every 5 minutes, in 1 s steps so Stop takes effect quickly.
+                    for (int i = 0; i < 300 && running; i++) Thread.Sleep(1000);
+                }
+            }) { IsBackground = true, Name = "pawnio", Priority = ThreadPriority.Lowest }.Start();
+        }
+        public void Stop() { running = false; }
+
+        void Check() {
+            string inst = ""; bool run = false;
+            try {
+                foreach (var sc in ServiceController.GetDevices())
+                    using (sc) {
+                        if (!sc.ServiceName.Equals("PawnIO", StringComparison.OrdinalIgnoreCase)) continue;
+                        run = sc.Status == ServiceControllerStatus.Running;
+                        inst = "version unknown";
+                        // The version comes from the driver file the service points at.
+                        string img = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\" + sc.ServiceName, "ImagePath", "") as string ?? "";
+                        img = Environment.ExpandEnvironmentVariables(img.Replace(@"\??\", ""));
+                        if (img.StartsWith(@"\SystemRoot\", StringComparison.OrdinalIgnoreCase)) img = Environment.GetFolderPath(Environment.SpecialFolder.Windows) + img.Substring(11);
+                        else if (img != "" && !System.IO.Path.IsPathRooted(img)) img = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), img);
+                        if (System.IO.File.Exists(img)) { string v = FileVersionInfo.GetVersionInfo(img).FileVersion; if (!string.IsNullOrEmpty(v)) inst = v.Trim(); }
+                    }
+            } catch { }
+            Installed = inst; Running = run; CheckedOnce = true;
+        }
+    }
 }

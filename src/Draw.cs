@@ -285,4 +285,29 @@ namespace TelsaVia
             return bytes.ToString("0") + " B";
         }
     }
+    // The palette ReportForm uses, plus the accents and panel shades of the panel window.
+    static class Theme
+    {
+        public static readonly Color Bg = Color.FromArgb(10, 14, 22), Text = Color.FromArgb(218, 238, 250), Dim = Color.FromArgb(142, 168, 188);
+        public static readonly Color Cyan = Color.FromArgb(0, 222, 255), Amber = Color.FromArgb(255, 178, 36), Mint = Color.FromArgb(80, 255, 180);
+        public static readonly Color Red = Color.FromArgb(255, 72, 88), Violet = Color.FromArgb(170, 120, 255), Pink = Color.FromArgb(255, 110, 200);
+        public static readonly Color Grid = Color.FromArgb(16, 24, 36), Faint = Color.FromArgb(30, 42, 58);
+        public static readonly Color PanelA = Color.FromArgb(18, 26, 40), PanelB = Color.FromArgb(11, 16, 26);
+        public static Color A(Color c, int alpha) { return Color.FromArgb(Math.Max(0, Math.Min(255, alpha)), c); }
+    }
+
+    // One Font per face and size, kept for the life of the program.
+    static class Fonts
+    {
+        static readonly Dictionary<string, Font> cache = new Dictionary<string, Font>();
+        public static Font Semi(float size) { return Get("Segoe UI Semibold", size); }
+        public static Font Reg(float size) { return Get("Segoe UI", size); }
+        static Font Get(string face, float size)
+        {
+            string k = face + size;
+            Font f;
+            lock (cache) if (!cache.TryGetValue(k, out f)) { f = new Font(face, size, GraphicsUnit.Pixel); cache[k] = f; }
+            return f;
+        }
+    }
 }

@@ -101,6 +101,9 @@ namespace TelsaVia
                                 if (prov == "Microsoft-Windows-WER-SystemErrorReporting" ||
                                     (prov == "BugCheck" && id == 1001))
                                     if (ts > acked && ts > lastBsod) lastBsod = ts;
+                                // An acknowledged group hides its events up to the click.
+                                DateTime seen;
+                                if (acks.TryGetValue(g.Key, out seen) && ts <= seen) continue;
 
                                 EvGroup ex;
                                 // Reading is newest first, so the first event seen in a group sets

@@ -189,7 +189,7 @@ namespace TelsaVia
         // BufferSize 48  MinimumBuffers 52  MaximumBuffers 56  LogFileMode 64  FlushTimer 68
         // EnableFlags 72  LoggerNameOffset 116
 
-        IntPtr NewProps()
+        internal static IntPtr NewProps()
         {
             // The structure ends at 120, and the name area after it holds 1024 bytes, room for 512
             // UTF-16 characters.
@@ -319,18 +319,18 @@ namespace TelsaVia
             catch { }
         }
 
-        delegate void EventRecordCallback(IntPtr eventRecord);
+        internal delegate void EventRecordCallback(IntPtr eventRecord);
 
         [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
-        static extern int StartTrace(out ulong handle, string name, IntPtr props);
+        internal static extern int StartTrace(out ulong handle, string name, IntPtr props);
         [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
-        static extern int ControlTrace(ulong handle, string name, IntPtr props, uint code);
+        internal static extern int ControlTrace(ulong handle, string name, IntPtr props, uint code);
         [DllImport("advapi32.dll", EntryPoint = "OpenTraceW", SetLastError = true)]
-        static extern ulong OpenTrace(IntPtr logfile);
+        internal static extern ulong OpenTrace(IntPtr logfile);
         [DllImport("advapi32.dll")]
-        static extern int ProcessTrace(ulong[] handles, uint count, IntPtr start, IntPtr end);
+        internal static extern int ProcessTrace(ulong[] handles, uint count, IntPtr start, IntPtr end);
         [DllImport("advapi32.dll")]
-        static extern int CloseTrace(ulong handle);
+        internal static extern int CloseTrace(ulong handle);
         [DllImport("psapi.dll", SetLastError = true)]
         static extern bool EnumDeviceDrivers(IntPtr[] bases, uint cb, out uint needed);
         [DllImport("psapi.dll", EntryPoint = "GetDeviceDriverBaseNameW", CharSet = CharSet.Unicode)]
@@ -451,7 +451,7 @@ namespace TelsaVia
             sb.AppendLine("over " + BadUs + " µs regularly is the kind of thing that causes dropouts.");
             sb.AppendLine();
 
-            var verdict = r.WorstUs >= BadUs ? "PROBLEM" : r.WorstUs >= WarnUs ? "WATCH" : "GOOD";
+            var verdict = r.Verdict;
             sb.AppendLine("Verdict: " + verdict + "  –  longest " + r.WorstUs.ToString("0") + " µs (" + Friendly(r.WorstDriver) + ")");
             sb.AppendLine("Longest DPC: " + r.MaxDpcUs.ToString("0") + " µs  " + Friendly(r.MaxDpcDriver));
             sb.AppendLine("Longest ISR: " + r.MaxIsrUs.ToString("0") + " µs  " + Friendly(r.MaxIsrDriver));
@@ -495,6 +495,7 @@ namespace TelsaVia
             public long Dpcs, Isrs, Over500, Over1000;
             public string Error;
             public double WorstUs { get { return Math.Max(MaxDpcUs, MaxIsrUs); } }
+            public string Verdict { get { return WorstUs >= BadUs ? "PROBLEM" : WorstUs >= WarnUs ? "WATCH" : "GOOD"; } }
             /// <summary>
             /// On a tie the DPC driver is reported.
             /// </summary>

@@ -108,7 +108,7 @@ namespace TelsaVia {
         /// <summary>
         /// Both buttons depend only on whether a report text exists.
         /// </summary>
-        void Refresh2() { send.Enabled = save.Enabled = reportText != ""; send.Visible = false; }
+        void Refresh2() { send.Enabled = save.Enabled = reportText != ""; }
 
         void Say(string s, Color c) { status.Text = s; status.ForeColor = c; }
 
@@ -258,7 +258,7 @@ namespace TelsaVia {
                         + (notes.Text.Trim() != "" ? "What looks wrong:\r\n" + notes.Text.Trim() + "\r\n\r\n" : "");
             try {
                 // mailto: will not take an attachment: it opens the e-mail app and shows us where the file is.
-                Process.Start("mailto:?subject=" + Uri.EscapeDataString(subject) + "&body=" + Uri.EscapeDataString(body));
+                Process.Start("mailto:" + ReportTo + "?subject=" + Uri.EscapeDataString(subject) + "&body=" + Uri.EscapeDataString(body));
                 ShowFile(saved);
                 Say("Your e-mail is open, addressed to " + ReportTo + ". Attach " + Path.GetFileName(saved)
                     + " (from your Desktop) and send.", Mint);

@@ -637,4 +637,30 @@ namespace TelsaVia {
         public static string DiagDir { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "diag"); } }
         public static string DataDir { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"); } }
     }
+    // NVIDIA's management library: only the calls UpdateGpu and InitGpu make. 0 = NVML_SUCCESS.
+    static class Nvml {
+        const string Dll = "nvml.dll";
+        public struct Util { public uint gpu, memory; }
+        public struct Mem { public ulong total, free, used; }
+        [DllImport(Dll)] public static extern int nvmlInit_v2();
+        [DllImport(Dll)] public static extern int nvmlDeviceGetCount_v2(out uint count);
+        [DllImport(Dll)] public static extern int nvmlDeviceGetHandleByIndex_v2(uint index, out IntPtr device);
+        [DllImport(Dll, CharSet = CharSet.Ansi)] public static extern int nvmlDeviceGetName(IntPtr device, StringBuilder name, uint length);
+        [DllImport(Dll, CharSet = CharSet.Ansi)] public static extern int nvmlSystemGetDriverVersion(StringBuilder version, uint length);
+        [DllImport(Dll)] public static extern int nvmlDeviceGetEnforcedPowerLimit(IntPtr device, out uint milliwatts);
+        [DllImport(Dll)] public static extern int nvmlDeviceGetUtilizationRates(IntPtr device, out Util util);
+        [DllImport(Dll)] public static extern int nvmlDeviceGetTemperature(IntPtr device, int sensor, out uint temp);
+        [DllImport(Dll)] public static extern int nvmlDeviceGetClockInfo(IntPtr device, int type, out uint mhz);
+        [DllImport(Dll)] public static extern int nvmlDeviceGetPowerUsage(IntPtr device, out uint milliwatts);
+        [DllImport(Dll)] public static extern int nvmlDeviceGetMemoryInfo(IntPtr device, out Mem mem);
+        [DllImport(Dll)] public static extern int nvmlDeviceGetEncoderUtilization(IntPtr device, out uint util, out uint samplingUs);
+        [DllImport(Dll)] public static extern int nvmlDeviceGetDecoderUtilization(IntPtr device, out uint util, out uint samplingUs);
+        [DllImport(Dll)] public static extern int nvmlDeviceGetPerformanceState(IntPtr device, out int pstate);
+        [DllImport(Dll)] public static extern int nvmlDeviceGetCurrPcieLinkGeneration(IntPtr device, out uint gen);
+        [DllImport(Dll)] public static extern int nvmlDeviceGetCurrPcieLinkWidth(IntPtr device, out uint width);
+        [DllImport(Dll)] public static extern int nvmlDeviceGetNumFans(IntPtr device, out uint fans);
+        [DllImport(Dll)] public static extern int nvmlDeviceGetFanSpeed_v2(IntPtr device, uint fan, out uint pct);
+        [DllImport(Dll)] public static extern int nvmlDeviceGetFanSpeed(IntPtr device, out uint pct);
+        [DllImport(Dll)] public static extern int nvmlDeviceGetCurrentClocksThrottleReasons(IntPtr device, out ulong reasons);
+    }
 }
