@@ -2,7 +2,7 @@
 # Nothing personal: no files, passwords, browsing, IP or MAC addresses, user name, PC name or serial numbers.
 # Runs in Windows PowerShell 5.1 and PowerShell 7. ReportForm runs it with -OutFile and -NoOpen.
 param(
-    [string]$OutFile = (Join-Path $env:TEMP 'FenteTor-Hardware-Report.txt'),
+    [string]$OutFile = (Join-Path ([System.IO.Path]::GetTempPath()) 'FenteTor-Hardware-Report.txt'),
     [switch]$NoOpen
 )
 
@@ -15,7 +15,7 @@ function Part([string]$title, [scriptblock]$read) {
     $lines.Add('==== ' + $title + ' ' + ('=' * [Math]::Max(0, 60 - $title.Length)))
     # A part that can't be read says so, and the rest goes on.
     try { foreach ($l in @(& $read)) { $lines.Add('  ' + $l) } }
-    catch { $lines.Add('  (could not read: ' + $_.Exception.Message + ')') }
+    catch { $lines.Add('  (could not read: ' + ($_.Exception.Message -split "`r?`n")[0] + ')') }
 }
 
 function GB($bytes) { if ($bytes) { '{0:0.#} GB' -f ($bytes / 1GB) } else { '-' } }

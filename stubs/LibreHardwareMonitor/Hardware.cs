@@ -74,7 +74,7 @@ namespace LibreHardwareMonitor.Hardware
         public string Name { get; set; }
         public float? Value { get; set; }
         internal string Input;
-        internal float Scale;
+        internal double Scale;
     }
 
     class HwmonHardware : IHardware
@@ -96,10 +96,10 @@ namespace LibreHardwareMonitor.Hardware
         IEnumerable<HwmonSensor> Find()
         {
             var kinds = new[] {
-                new { Prefix = "temp", Type = SensorType.Temperature, Scale = 0.001f, Dflt = "Temperature #" },
-                new { Prefix = "fan", Type = SensorType.Fan, Scale = 1f, Dflt = "Fan #" },
-                new { Prefix = "in", Type = SensorType.Voltage, Scale = 0.001f, Dflt = "Voltage #" },
-                new { Prefix = "power", Type = SensorType.Power, Scale = 0.000001f, Dflt = "Power #" } };
+                new { Prefix = "temp", Type = SensorType.Temperature, Scale = 0.001, Dflt = "Temperature #" },
+                new { Prefix = "fan", Type = SensorType.Fan, Scale = 1.0, Dflt = "Fan #" },
+                new { Prefix = "in", Type = SensorType.Voltage, Scale = 0.001, Dflt = "Voltage #" },
+                new { Prefix = "power", Type = SensorType.Power, Scale = 0.000001, Dflt = "Power #" } };
             foreach (var k in kinds)
                 for (int n = 0; n < 32; n++)
                 {
