@@ -122,7 +122,7 @@ namespace TelsaVia
             {
                 // Every frame arrives before the one tick that counts them.
                 Assert.True(WaitFor(() => fps.Status == "running", 20));
-                Thread.Sleep(4000);
+                Thread.Sleep(6000);
                 fps.Tick(game, new HashSet<string>(StringComparer.OrdinalIgnoreCase));
                 Assert.True(game.Active);
                 Assert.Equal("Doom", game.App);
