@@ -47,7 +47,6 @@ namespace TelsaVia
         public Result Last;
         string diagDir;
         ulong session;
-        ulong trace;
         static readonly Guid PerfInfo = new Guid("ce1dbfb4-137e-4da6-87b0-3f59aa102cbc"); // PerfInfo provider
 
         public LatencyCheck(string diag) { diagDir = diag; Last = LoadLast(); }
@@ -168,7 +167,7 @@ namespace TelsaVia
 
                 // Give it the time, without blocking the session: end the trace from a timer.
                 var t = new Timer(_ => StopSession(), null, Seconds * 1000, Timeout.Infinite);
-                OpenAndProcess();                       // blocks until the session is stopped
+                OpenAndProcess(SessionName, cb = OnEvent);   // blocks until the session is stopped
                 // The timer is disposed only after processing returns. A user Stop can end
                 // processing before the timer fires.
                 t.Dispose();
@@ -242,7 +241,7 @@ namespace TelsaVia
 
         EventRecordCallback cb;
 
-        void OpenAndProcess()
+        internal static void OpenAndProcess(string sessionName, EventRecordCallback cb)
         {
             // The buffer is zeroed, so the log file name stays null and the trace is read from the
             // live session named below.
@@ -250,16 +249,15 @@ namespace TelsaVia
             var p = Marshal.AllocHGlobal(size);
             for (int i = 0; i < size; i++) Marshal.WriteByte(p, i, 0);
 
-            var name = Marshal.StringToHGlobalUni(SessionName);
+            var name = Marshal.StringToHGlobalUni(sessionName);
             Marshal.WriteIntPtr(p, 8, name);                          // LoggerName
             Marshal.WriteInt32(p, 28, 0x10001100);                    // ProcessTraceMode = event record + raw timestamps + real time
 
-            // The delegate is kept in a field so it stays alive while native code holds the
-            // function pointer made from it.
-            cb = OnEvent;
+            // The caller keeps the delegate in a field so it stays alive while native code holds
+            // the function pointer made from it.
             Marshal.WriteIntPtr(p, 424, Marshal.GetFunctionPointerForDelegate(cb));
 
-            trace = OpenTrace(p);
+            ulong trace = OpenTrace(p);
             // OpenTrace signals failure with an all-ones handle, which on x64 is ulong.MaxValue.
             if (trace == ulong.MaxValue) throw new Exception("couldn't open the trace (error " + Marshal.GetLastWin32Error() + ")");
 
@@ -326,11 +324,11 @@ namespace TelsaVia
         [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
         internal static extern int ControlTrace(ulong handle, string name, IntPtr props, uint code);
         [DllImport("advapi32.dll", EntryPoint = "OpenTraceW", SetLastError = true)]
-        internal static extern ulong OpenTrace(IntPtr logfile);
+        static extern ulong OpenTrace(IntPtr logfile);
         [DllImport("advapi32.dll")]
-        internal static extern int ProcessTrace(ulong[] handles, uint count, IntPtr start, IntPtr end);
+        static extern int ProcessTrace(ulong[] handles, uint count, IntPtr start, IntPtr end);
         [DllImport("advapi32.dll")]
-        internal static extern int CloseTrace(ulong handle);
+        static extern int CloseTrace(ulong handle);
         [DllImport("psapi.dll", SetLastError = true)]
         static extern bool EnumDeviceDrivers(IntPtr[] bases, uint cb, out uint needed);
         [DllImport("psapi.dll", EntryPoint = "GetDeviceDriverBaseNameW", CharSet = CharSet.Unicode)]

@@ -16,8 +16,8 @@ namespace TelsaVia {
     /// </summary>
     internal class ReportForm : Form {
         const string ReportTo = "reports@hud-support.example";
-        static readonly Color Bg = Color.FromArgb(10, 14, 22), Fg = Color.FromArgb(218, 238, 250), Dim = Color.FromArgb(142, 168, 188);
-        static readonly Color Cyan = Color.FromArgb(0, 222, 255), Amber = Color.FromArgb(255, 178, 36), Mint = Color.FromArgb(80, 255, 180);
+        static readonly Color Bg = Theme.Bg, Fg = Theme.Text, Dim = Theme.Dim;
+        static readonly Color Cyan = Theme.Cyan, Amber = Theme.Amber, Mint = Theme.Mint;
         static readonly Color Field = Color.FromArgb(6, 10, 17);
         readonly SensorHub hub;
         readonly Rectangle deckBounds;

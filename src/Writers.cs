@@ -57,7 +57,7 @@ namespace TelsaVia
                 // A session left by an earlier run would make StartTrace fail.
                 StopSession();
                 StartSession();
-                OpenAndProcess();   // blocks until Stop
+                LatencyCheck.OpenAndProcess(SessionName, cb = OnEvent);   // blocks until Stop
             }
             catch (Exception ex)
             {
@@ -110,21 +110,6 @@ namespace TelsaVia
             var p = LatencyCheck.NewProps();
             try { LatencyCheck.ControlTrace(0, SessionName, p, 1 /*EVENT_TRACE_CONTROL_STOP*/); }
             finally { Marshal.FreeHGlobal(p); }
-        }
-
-        void OpenAndProcess()
-        {
-            const int size = 448;
-            var p = Marshal.AllocHGlobal(size);
-            for (int i = 0; i < size; i++) Marshal.WriteByte(p, i, 0);
-            Marshal.WriteIntPtr(p, 8, Marshal.StringToHGlobalUni(SessionName));   // LoggerName
-            Marshal.WriteInt32(p, 28, 0x10001100);                                // event record + raw timestamps + real time
-            cb = OnEvent;
-            Marshal.WriteIntPtr(p, 424, Marshal.GetFunctionPointerForDelegate(cb));
-            ulong trace = LatencyCheck.OpenTrace(p);
-            if (trace == ulong.MaxValue) throw new Exception("couldn't open the file trace (error " + Marshal.GetLastWin32Error() + ")");
-            LatencyCheck.ProcessTrace(new[] { trace }, 1, IntPtr.Zero, IntPtr.Zero);
-            LatencyCheck.CloseTrace(trace);
         }
 
         // EVENT_RECORD (x64): ProcessId 12, ProviderId 24, Opcode 45, UserDataLength 86, UserData 96.
