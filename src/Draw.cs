@@ -57,8 +57,13 @@ namespace TelsaVia
         public static void TextClip(Graphics g, string s, Font f, Color c, float x, float y, float w)
         {
             // Height is 1.4 times the font size so one line fits; text wider than w ends in an
-            // ellipsis instead of spilling over.
-            g.DrawString(s, f, B(c), new RectangleF(x, y, w, f.Size * 1.4f), Clip);
+            // ellipsis instead of spilling over. The clip keeps it in the box where GDI+ doesn't
+            // trim (Mono's libgdiplus).
+            var box = new RectangleF(x, y, w, f.Size * 1.4f);
+            var state = g.Save();
+            g.IntersectClip(box);
+            g.DrawString(s, f, B(c), box, Clip);
+            g.Restore(state);
         }
         public static float Width(Graphics g, string s, Font f)
         {
