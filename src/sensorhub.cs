@@ -76,7 +76,7 @@ namespace TelsaVia
             pc = null;
         }
 
-        // Every hardware with its sub-hardware (the board's Super I/O chips), updated.
+        // Every hardware with its sub-hardware (the board's Super I/O chips and embedded controller), updated.
         IEnumerable<IHardware> Walk()
         {
             if (pc == null) yield break;
@@ -90,7 +90,7 @@ namespace TelsaVia
 
         static bool Has(string s, string part) { return s.IndexOf(part, StringComparison.OrdinalIgnoreCase) >= 0; }
         static bool IsGpu(HardwareType t) { return t == HardwareType.GpuNvidia || t == HardwareType.GpuAmd || t == HardwareType.GpuIntel; }
-        static bool IsBoard(HardwareType t) { return t == HardwareType.Motherboard || t == HardwareType.SuperIO; }
+        static bool IsBoard(HardwareType t) { return t == HardwareType.Motherboard || t == HardwareType.SuperIO || t == HardwareType.EmbeddedController; }
 
         public LhmSnapshot Read(Settings cfg)
         {

@@ -186,7 +186,7 @@ int ProcessTrace(uint64_t *handles, uint32_t count, void *start, void *end)
     if (f) {
         char guid[64], hex[8192];
         unsigned int op; int pid; long long ts;
-        static unsigned char data[4096];
+        unsigned char data[4096];   /* each replay its own, as sessions may replay at once */
         while (fscanf(f, "%63s %u %d %lld %8191s", guid, &op, &pid, &ts, hex) == 5) {
             unsigned char rec[112];
             memset(rec, 0, sizeof rec);

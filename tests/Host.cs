@@ -50,6 +50,7 @@ namespace TelsaVia
             string root = NewDir();
             Hwmon(root, "hwmon0", "k10temp", "temp1_input=54500", "temp1_label=Tctl", "temp3_input=50000", "temp3_label=Tccd1");
             Hwmon(root, "hwmon1", "nct6798", "fan1_input=1180", "fan2_input=0", "in0_input=1248", "temp1_input=38000");
+            Hwmon(root, "hwmon2", "asus_ec_sensors", "fan1_input=2400", "fan1_label=CPU_Opt");   // the board's embedded controller
             File.WriteAllLines(Settings.IniPath, new[] { "fan.Fan #1=CPU FAN", "fan.Fan #2=-", "volt.Voltage #0=VCORE", "temp.Temperature #1=CHIPSET" });
             Environment.SetEnvironmentVariable("STANDIN_HWMON", root);
             var lhm = new LhmReader();
@@ -58,12 +59,13 @@ namespace TelsaVia
             Assert.Equal("", lhm.Error);
             Assert.Equal(54.5f, snap.CpuTemp, 3);
             Assert.Equal(1.248f, snap.CpuVcore, 3);
-            var fan = Assert.Single(snap.Fans);
+            Assert.Equal(new[] { 1180f, 2400f }, snap.Fans.Select(f => f.Value));   // Super I/O, then embedded controller
+            var fan = snap.Fans[0];
             Assert.Equal("CPU FAN", fan.Label);
             Assert.Equal("Fan #1", fan.Raw);
             Assert.Equal(1180f, fan.Value);
             Assert.Equal("CHIPSET", Assert.Single(snap.Temps).Label);
-            Assert.Equal(6, snap.All.Count);
+            Assert.Equal(7, snap.All.Count);
 
             string dump = Path.Combine(root, "sensors.txt");
             lhm.Dump(dump);

@@ -1,6 +1,7 @@
 // Stand-in for LibreHardwareMonitorLib (LibreHardwareMonitor.Hardware), which no registry here
 // serves. Only the members LhmReader calls. It reads Linux hwmon: /sys/class/hwmon, or the folder
-// named by STANDIN_HWMON. Each hwmonN folder is one hardware, typed by its name file.
+// named by STANDIN_HWMON. Each hwmonN folder is one hardware, typed by its name file; board chips
+// and the embedded controller are sub-hardware of one Motherboard.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -9,7 +10,7 @@ using System.Linq;
 
 namespace LibreHardwareMonitor.Hardware
 {
-    public enum HardwareType { Motherboard, SuperIO, Cpu, GpuNvidia, GpuAmd, GpuIntel, Storage }
+    public enum HardwareType { Motherboard, SuperIO, EmbeddedController, Cpu, GpuNvidia, GpuAmd, GpuIntel, Storage }
     public enum SensorType { Voltage, Power, Temperature, Fan, Level, Data }
 
     public interface ISensor
@@ -44,7 +45,7 @@ namespace LibreHardwareMonitor.Hardware
                 string name = HwmonHardware.ReadText(Path.Combine(dir, "name"));
                 if (name == null) continue;
                 var type = TypeOf(name);
-                if (type == HardwareType.SuperIO) { if (IsMotherboardEnabled) superIo.Add(new HwmonHardware(dir, name, type)); continue; }
+                if (type == HardwareType.SuperIO || type == HardwareType.EmbeddedController) { if (IsMotherboardEnabled) superIo.Add(new HwmonHardware(dir, name, type)); continue; }
                 bool on = type == HardwareType.Cpu ? IsCpuEnabled : type == HardwareType.Storage ? IsStorageEnabled : IsGpuEnabled;
                 if (on) list.Add(new HwmonHardware(dir, name, type));
             }
@@ -63,6 +64,7 @@ namespace LibreHardwareMonitor.Hardware
                 case "amdgpu": case "radeon": return HardwareType.GpuAmd;
                 case "nouveau": return HardwareType.GpuNvidia;
                 case "i915": case "xe": return HardwareType.GpuIntel;
+                case "asus_ec_sensors": return HardwareType.EmbeddedController;
                 default: return HardwareType.SuperIO;
             }
         }
