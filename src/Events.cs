@@ -32,7 +32,7 @@ namespace TelsaVia
         /// Maps a key to a time; events at or before that time are treated as already seen.
         /// </summary>
         readonly ConcurrentDictionary<string, DateTime> acks;  // key → hide anything older than this
-        volatile bool running;
+        volatile bool running, soon;
 
         public EventWatch(ConcurrentDictionary<string, DateTime> acks) { this.acks = acks; }
 
@@ -42,7 +42,7 @@ namespace TelsaVia
             new Thread(Loop) { IsBackground = true, Name = "eventwatch", Priority = ThreadPriority.Lowest }.Start();
         }
         public void Stop() { running = false; }
-        public void CheckSoon() { CheckedAt = DateTime.MinValue; }
+        public void CheckSoon() { CheckedAt = DateTime.MinValue; soon = true; }
 
         void Loop()
         {
@@ -51,10 +51,11 @@ namespace TelsaVia
             for (int i = 0; i < 20 && running; i++) Thread.Sleep(1000);
             while (running)
             {
-                // Scans every 3 minutes; CheckSoon resets CheckedAt so the next 2-second poll
-                // scans again.
-                if ((DateTime.Now - CheckedAt).TotalMinutes >= 3)
+                // Scans every 3 minutes; CheckSoon sets soon so the next 2-second poll scans again,
+                // even when it came during a scan.
+                if (soon || (DateTime.Now - CheckedAt).TotalMinutes >= 3)
                 {
+                    soon = false;
                     try { Check(); } catch { }
                     // Set even when Check throws, so a failing scan is retried 3 minutes later
                     // rather than on every poll.
@@ -83,7 +84,7 @@ namespace TelsaVia
                     {
                         EventRecord e;
                         int n = 0;
-                        while ((e = r.ReadEvent()) != null && n < 1500)
+                        while (n < 1500 && (e = r.ReadEvent()) != null)
                         {
                             using (e)
                             {

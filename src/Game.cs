@@ -110,7 +110,7 @@ namespace TelsaVia
                         File.WriteAllText(path, "ended\tgame\tminutes\tavg_fps\tlow1_fps\tpeak_cpu_c\tpeak_gpu_c\tpeak_hotspot_c\tgpu_driver\twindows_build\n");
                     var ci = CultureInfo.InvariantCulture;
                     File.AppendAllText(path, string.Join("\t", new[] {
-                        s.Ended.ToString("yyyy-MM-dd HH:mm"), s.App, played.TotalMinutes.ToString("0", ci),
+                        s.Ended.ToString("yyyy-MM-dd HH:mm", ci), s.App, played.TotalMinutes.ToString("0", ci),
                         s.Avg.ToString("0", ci), s.Low1.ToString("0", ci), s.PeakCpu.ToString("0", ci),
                         s.PeakGpu.ToString("0", ci), s.PeakHot.ToString("0", ci), s.Driver, s.WinBuild
                     }) + "\n");
@@ -187,6 +187,8 @@ namespace TelsaVia
             var psi = new ProcessStartInfo(exe,
                 "--output_stdout --no_console_stats --v1_metrics --stop_existing_session --session_name FenteTor --no_track_input --no_track_gpu --exclude dwm.exe --exclude FenteTor.exe")
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true };
+            // The last run's process and its output pipe are let go before the next one starts.
+            if (pm != null) { pm.StandardOutput.Dispose(); pm.Dispose(); pm = null; }
             pm = Process.Start(psi);
             if (job != IntPtr.Zero) Job.Assign(job, pm.Handle);
             pm.ErrorDataReceived += (o, e) => { if (!string.IsNullOrEmpty(e.Data)) Diag("stderr " + e.Data); };

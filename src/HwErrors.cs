@@ -19,9 +19,10 @@ namespace TelsaVia
         public DateTime LastUnexpected = DateTime.MinValue;
         public DateTime LastDiskErr = DateTime.MinValue;
         public DateTime LastWhea = DateTime.MinValue;
-        public string DiskErrDisks = "";        // disk numbers behind DiskErr, for the balloon
+        public string DiskErrDisks = "";        // disks behind DiskErr (numbers, or NVMe), for the balloon
         public readonly ConcurrentDictionary<string, DateTime> Acks = new ConcurrentDictionary<string, DateTime>();
         public DateTime CheckedAt = DateTime.MinValue;
+        public volatile bool Soon;              // set by a clear or Acknowledge; survives a check in progress
 
         /// <summary>
         /// 2592000000 ms is 30 days.
@@ -43,11 +44,12 @@ namespace TelsaVia
             return Acks.TryGetValue(key, out a) && a > global ? a : global;
         }
 
-        public void Check(DateTime since, HashSet<int> internalDisks, string logPath)
+        public void Check(DateTime since, HashSet<int> internalDisks, Dictionary<char, int> driveDisks, string logPath)
         {
+            Soon = false;
             int w = 0, fatal = 0, dk = 0;
             DateTime lu = DateTime.MinValue, ld = DateTime.MinValue, lw = DateTime.MinValue;
-            var bad = new SortedSet<int>();
+            var bad = new SortedSet<string>();
             DateTime dew = Since(since, "hw.whea"), dwf = Since(since, "hw.wheafatal"), dd = Since(since, "hw.disk"), ds = Since(since, "hw.shutdown");
             var sb = new StringBuilder();
             sb.AppendLine("Sanity H.U.D. - hardware error watch (Windows System log, last 30 days)");
@@ -63,7 +65,7 @@ namespace TelsaVia
                     EventRecord ev;
                     // Events are read newest first, and reading stops at 2000, so the counts cover
                     // only the newest 2000 events.
-                    while ((ev = r.ReadEvent()) != null && shown < 2000)   // a genuinely failing disk fills 30 days
+                    while (shown < 2000 && (ev = r.ReadEvent()) != null)   // a genuinely failing disk fills 30 days
                     {
                         using (ev)
                         {
@@ -94,12 +96,15 @@ namespace TelsaVia
                             }
                             else
                             {
-                                int dn = DiskNumber(msg);
-                                bool internalD = dn >= 0 && internalDisks.Contains(dn);
-                                kind = internalD ? "DISK ERROR (internal disk " + dn + ")" : "disk error, " + (dn >= 0 ? "disk " + dn : "unknown disk") + " (not internal - ignored)";
-                                // Only internal disks whose number could be read raise an alert;
-                                // the others are only listed.
-                                if (t > dd && internalD) { dk++; bad.Add(dn); if (t > ld) ld = t; }
+                                int dn = DiskNumber(msg, driveDisks);
+                                // stornvme names its port, not a disk, but it drives only NVMe disks,
+                                // which count as internal.
+                                bool nvme = dn < 0 && src == "stornvme";
+                                bool internalD = nvme || dn >= 0 && internalDisks.Contains(dn);
+                                string disk = nvme ? "NVMe" : dn.ToString();
+                                kind = internalD ? "DISK ERROR (internal disk " + disk + ")" : "disk error, " + (dn >= 0 ? "disk " + dn : "unknown disk") + " (not internal - ignored)";
+                                // Only internal disks raise an alert; the others are only listed.
+                                if (t > dd && internalD) { dk++; bad.Add(disk); if (t > ld) ld = t; }
                             }
                             // Lists the first 300 events (the newest) in the report and counts the
                             // rest.
@@ -120,13 +125,16 @@ namespace TelsaVia
             try { File.WriteAllText(logPath, sb.ToString()); } catch { }
         }
 
-        // "Harddisk6" anywhere in the text, else "Disk 6" (id 153 messages). -1 = unknown.
-        static int DiskNumber(string msg)
+        // "Harddisk6" anywhere in the text, else "Disk 6" (id 153 messages), else the disk that
+        // holds "volume C:" (Ntfs 55). -1 = unknown.
+        static int DiskNumber(string msg, Dictionary<char, int> driveDisks)
         {
             Match m = Regex.Match(msg, @"Harddisk(\d+)", RegexOptions.IgnoreCase);
             // The word boundaries stop this from matching inside longer words or numbers.
             if (!m.Success) m = Regex.Match(msg, @"\bDisk (\d+)\b", RegexOptions.IgnoreCase);
             int n;
+            Match v = Regex.Match(msg, @"\bvolume ([A-Z]):", RegexOptions.IgnoreCase);
+            if (!m.Success && v.Success) return driveDisks.TryGetValue(char.ToUpperInvariant(v.Groups[1].Value[0]), out n) ? n : -1;
             return m.Success && int.TryParse(m.Groups[1].Value, out n) ? n : -1;
         }
     }

@@ -158,6 +158,7 @@ namespace TelsaVia
             // MHz frequency, usPerTick is 0.1, so 5,000 ticks is 500 µs.
             usPerTick = 1e6 / Stopwatch.Frequency;
 
+            Timer t = null;
             try
             {
                 // Clears any session left with this name first. StartTrace fails if a session of
@@ -166,16 +167,15 @@ namespace TelsaVia
                 StartSession();
 
                 // Give it the time, without blocking the session: end the trace from a timer.
-                var t = new Timer(_ => StopSession(), null, Seconds * 1000, Timeout.Infinite);
+                t = new Timer(_ => StopSession(), null, Seconds * 1000, Timeout.Infinite);
                 OpenAndProcess(SessionName, cb = OnEvent);   // blocks until the session is stopped
-                // The timer is disposed only after processing returns. A user Stop can end
-                // processing before the timer fires.
-                t.Dispose();
 
                 Summarise(res);
             }
             catch (Exception ex) { res.Error = ex.Message; }
-            finally { try { StopSession(); } catch { } }
+            // The timer goes with this run even when processing throws, so it can't stop a later
+            // run's session. A user Stop can end processing before the timer fires.
+            finally { if (t != null) t.Dispose(); try { StopSession(); } catch { } }
 
             // Result is set before Running is cleared, so anything that sees Running go false also
             // sees the new Last.
@@ -250,19 +250,24 @@ namespace TelsaVia
             for (int i = 0; i < size; i++) Marshal.WriteByte(p, i, 0);
 
             var name = Marshal.StringToHGlobalUni(sessionName);
-            Marshal.WriteIntPtr(p, 8, name);                          // LoggerName
-            Marshal.WriteInt32(p, 28, 0x10001100);                    // ProcessTraceMode = event record + raw timestamps + real time
+            try
+            {
+                Marshal.WriteIntPtr(p, 8, name);                          // LoggerName
+                Marshal.WriteInt32(p, 28, 0x10001100);                    // ProcessTraceMode = event record + raw timestamps + real time
 
-            // The caller keeps the delegate in a field so it stays alive while native code holds
-            // the function pointer made from it.
-            Marshal.WriteIntPtr(p, 424, Marshal.GetFunctionPointerForDelegate(cb));
+                // The caller keeps the delegate in a field so it stays alive while native code holds
+                // the function pointer made from it.
+                Marshal.WriteIntPtr(p, 424, Marshal.GetFunctionPointerForDelegate(cb));
 
-            ulong trace = OpenTrace(p);
-            // OpenTrace signals failure with an all-ones handle, which on x64 is ulong.MaxValue.
-            if (trace == ulong.MaxValue) throw new Exception("couldn't open the trace (error " + Marshal.GetLastWin32Error() + ")");
+                ulong trace = OpenTrace(p);
+                // OpenTrace signals failure with an all-ones handle, which on x64 is ulong.MaxValue.
+                if (trace == ulong.MaxValue) throw new Exception("couldn't open the trace (error " + Marshal.GetLastWin32Error() + ")");
 
-            ProcessTrace(new[] { trace }, 1, IntPtr.Zero, IntPtr.Zero);   // returns when stopped
-            CloseTrace(trace);
+                ProcessTrace(new[] { trace }, 1, IntPtr.Zero, IntPtr.Zero);   // returns when stopped
+                CloseTrace(trace);
+            }
+            // Both native buffers are freed whether the trace opened or not.
+            finally { Marshal.FreeHGlobal(name); Marshal.FreeHGlobal(p); }
         }
 
         // ---- EVENT_RECORD (x64) -------------------------------------------------------------

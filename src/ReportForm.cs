@@ -146,9 +146,9 @@ namespace TelsaVia {
             psi.WindowStyle = ProcessWindowStyle.Hidden;
             psi.RedirectStandardOutput = true;   // drained below: nothing reads it, but it must never stop being read
             using (Process p = Process.Start(psi)) {
-                // The read comes before the wait. ReadToEnd returns only when the script closes
-                // its output, and the wait then caps the run at 90000 ms (90 s).
-                p.StandardOutput.ReadToEnd();
+                // Output is drained in the background, so the wait alone caps the run at 90000 ms
+                // (90 s), even when the script hangs with its output still open.
+                p.BeginOutputReadLine();
                 if (!p.WaitForExit(90000)) { try { p.Kill(); } catch { } ; throw new TimeoutException("the hardware script took too long"); }
             }
             // The finally removes the temp file even when reading it fails.

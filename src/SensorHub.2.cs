@@ -47,6 +47,7 @@ namespace TelsaVia {
         string powerDay = DateTime.Now.ToString("yyyy-MM-dd");
         DateTime powerSavedAt = DateTime.Now;
         readonly HashSet<int> internalDisks = new HashSet<int>();
+        Dictionary<char, int> driveDisks = new Dictionary<char, int>();   // drive letter -> disk number
         Dictionary<int, string> pidNames = new Dictionary<int, string>();
         DateTime writersSavedAt = DateTime.Now;
 
@@ -488,6 +489,7 @@ namespace TelsaVia {
                     scope.Connect();
                     var byLetter = new Dictionary<string, Tuple<string, string, int, int, int>>();
                     var newInternal = new HashSet<int>();
+                    var newDrives = new Dictionary<char, int>();
                     using (var se = new ManagementObjectSearcher(scope, new ObjectQuery(query)))
                         foreach (ManagementObject o in se.Get()) {
                             string num = Convert.ToString(o["DeviceId"]);
@@ -521,12 +523,14 @@ namespace TelsaVia {
                             if (part["DriveLetter"] == null) continue;
                             char L = Convert.ToChar(part["DriveLetter"]); if (L == 0 || L == ' ') continue;
                             string num = Convert.ToString(part["DiskNumber"]);
+                            int dn; if (int.TryParse(num, out dn)) newDrives[char.ToUpperInvariant(L)] = dn;
                             Tuple<string, string, int, int, int> dt;
                             if (byLetter.TryGetValue(num, out dt)) map[char.ToUpperInvariant(L) + ":"] = dt;
                         }
                     // internalDisks is locked separately because it is read outside Sync by the
                     // hardware error check.
                     lock (internalDisks) { internalDisks.Clear(); internalDisks.UnionWith(newInternal); }
+                    driveDisks = newDrives;
                 } catch { }
                 lock (Sync) foreach (var d in Disks) {
                     Tuple<string, string, int, int, int> h;
@@ -537,9 +541,9 @@ namespace TelsaVia {
                     }
                 }
                 Safe(Win.Poll);
-                if ((DateTime.Now - Hw.CheckedAt).TotalMinutes >= 5) {
+                if (Hw.Soon || (DateTime.Now - Hw.CheckedAt).TotalMinutes >= 5) {
                     HashSet<int> inside; lock (internalDisks) inside = new HashSet<int>(internalDisks);
-                    Safe(() => Hw.Check(Cfg.HwAck, inside, Path.Combine(DiagDir, "hwerrors.txt")));
+                    Safe(() => Hw.Check(Cfg.HwAck, inside, driveDisks, Path.Combine(DiagDir, "hwerrors.txt")));
                 }
                 // Once the drives are named, re-ask WMI only once a minute; while some
                 // are still unmapped, try again sooner.

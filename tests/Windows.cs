@@ -37,30 +37,23 @@ namespace TelsaVia
             Assert.Equal(100, Deck.Brightness(c, day.AddHours(12), 600));
         }
 
-        [Fact]
-        public void CheckMyPcShowsBothPartsAndSavesToTheDesktop()
+        // Opens Check my PC and hands it to done once its report is in (or after two minutes);
+        // returns the report text.
+        static string ShowReport(Action<Form> done)
         {
-            var hub = new SensorHub(new Settings());
-            string text = null, saved = null;
-            bool emailShown = false;
+            string text = null;
             var t = new Thread(() =>
             {
-                var form = new ReportForm(hub, new Rectangle(0, 0, 1920, 480), SystemIcons.Application);
+                var form = new ReportForm(new SensorHub(new Settings()), new Rectangle(0, 0, 1920, 480), SystemIcons.Application);
                 var report = form.Controls.OfType<TextBox>().First(x => x.ReadOnly);
                 var timer = new System.Windows.Forms.Timer { Interval = 200 };
                 var until = DateTime.Now.AddSeconds(120);
                 timer.Tick += (a, b) =>
                 {
-                    var buttons = form.Controls.OfType<Button>().ToList();
-                    var save = buttons.First(x => x.Text == "Save to Desktop");
-                    if (!save.Enabled && DateTime.Now < until) return;
+                    if (!form.Controls.OfType<Button>().First(x => x.Text == "Save to Desktop").Enabled && DateTime.Now < until) return;
                     timer.Stop();
                     text = report.Text;
-                    emailShown = buttons.First(x => x.Text == "Email it to us").Visible;
-                    form.Controls.OfType<TextBox>().First(x => !x.ReadOnly).Text = "fans read zero";
-                    save.PerformClick();
-                    saved = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
-                        "SanityHUD-hardware-report-" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt");
+                    done(form);
                     form.Close();
                 };
                 form.Shown += (a, b) => timer.Start();
@@ -69,6 +62,23 @@ namespace TelsaVia
             t.SetApartmentState(ApartmentState.STA);
             t.Start();
             Assert.True(t.Join(TimeSpan.FromSeconds(150)));
+            return text;
+        }
+
+        [Fact]
+        public void CheckMyPcShowsBothPartsAndSavesToTheDesktop()
+        {
+            string saved = null;
+            bool emailShown = false;
+            string text = ShowReport(form =>
+            {
+                var buttons = form.Controls.OfType<Button>().ToList();
+                emailShown = buttons.First(x => x.Text == "Email it to us").Visible;
+                form.Controls.OfType<TextBox>().First(x => !x.ReadOnly).Text = "fans read zero";
+                buttons.First(x => x.Text == "Save to Desktop").PerformClick();
+                saved = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
+                    "SanityHUD-hardware-report-" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt");
+            });
             Assert.StartsWith("Sanity H.U.D. hardware report", text);
             Assert.Contains("==== CPU", text);
             Assert.Contains("end of hardware script section", text);
@@ -79,6 +89,19 @@ namespace TelsaVia
             Assert.StartsWith(text, file);
             Assert.Contains("NOTE FROM THE USER", file);
             Assert.Contains("fans read zero", file);
+
+            // A script that hangs with its output open is stopped after 90 s, and the report
+            // still comes, with the sensor part.
+            string dir = Path.Combine(Path.GetTempPath(), "fentetor-hang");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "powershell.exe"), "#!/bin/sh\nexec sleep 600\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + dir + "/powershell.exe").WaitForExit();
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
+            try { text = ShowReport(form => { }); }
+            finally { Environment.SetEnvironmentVariable("PATH", path); }
+            Assert.Contains("the hardware script took too long", text);
+            Assert.Contains("---- end of Sanity H.U.D. section ----", text);
         }
     }
 }
