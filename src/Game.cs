@@ -409,11 +409,11 @@ namespace TelsaVia
         static extern bool AssignProcessToJobObject(IntPtr job, IntPtr proc);
 
         [StructLayout(LayoutKind.Sequential)]
-        struct BASIC { public long a, b; public uint LimitFlags; public UIntPtr c, d; public uint e; public UIntPtr f; public uint g, h; }
+        struct BASIC { public long PerProcessUserTimeLimit, PerJobUserTimeLimit; public uint LimitFlags; public UIntPtr MinimumWorkingSetSize, MaximumWorkingSetSize; public uint ActiveProcessLimit; public UIntPtr Affinity; public uint PriorityClass, SchedulingClass; }
         [StructLayout(LayoutKind.Sequential)]
-        struct IO { public ulong a, b, c, d, e, f; }
+        struct IO { public ulong ReadOperationCount, WriteOperationCount, OtherOperationCount, ReadTransferCount, WriteTransferCount, OtherTransferCount; }
         [StructLayout(LayoutKind.Sequential)]
-        struct EXT { public BASIC Basic; public IO Io; public UIntPtr a, b, c, d; }
+        struct EXT { public BASIC Basic; public IO Io; public UIntPtr ProcessMemoryLimit, JobMemoryLimit, PeakProcessMemoryUsed, PeakJobMemoryUsed; }
 
         public static IntPtr CreateKillOnClose()
         {

@@ -50,7 +50,7 @@ namespace TelsaVia
             int w = 0, fatal = 0, dk = 0;
             DateTime lu = DateTime.MinValue, ld = DateTime.MinValue, lw = DateTime.MinValue;
             var bad = new SortedSet<string>();
-            DateTime dew = Since(since, "hw.whea"), dwf = Since(since, "hw.wheafatal"), dd = Since(since, "hw.disk"), ds = Since(since, "hw.shutdown");
+            DateTime dw = Since(since, "hw.whea"), dwf = Since(since, "hw.wheafatal"), dd = Since(since, "hw.disk"), ds = Since(since, "hw.shutdown");
             var sb = new StringBuilder();
             sb.AppendLine("Sanity H.U.D. - hardware error watch (Windows System log, last 30 days)");
             sb.AppendLine("Checked " + DateTime.Now.ToString("yyyy-MM-dd HH:mm") + ". Alerts count only events after " + since.ToString("yyyy-MM-dd HH:mm") + ".");
@@ -81,7 +81,7 @@ namespace TelsaVia
                                 // a missing level counts as corrected.
                                 bool fat = ev.Level.HasValue && ev.Level.Value <= 2;
                                 kind = fat ? "HARDWARE ERROR" : "hardware error (corrected)";
-                                if (fat ? t > dwf : t > dew)
+                                if (fat ? t > dwf : t > dw)
                                 {
                                     if (fat) fatal++; else w++;
                                     if (t > lw) lw = t;

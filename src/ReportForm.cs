@@ -78,7 +78,7 @@ namespace TelsaVia {
             send.Click += (a, b) => DoEmail();
             save.Click += (a, b) => { string saved = DoSave(); if (saved != null) ShowFile(saved); };
             close.Click += (a, b) => Close();
-            // Refresh2 turns these on only once reportText is non-empty. Until then there is
+            // RefreshButtons turns these on only once reportText is non-empty. Until then there is
             // nothing to save or send.
             send.Enabled = save.Enabled = false;   // until the report exists
 
@@ -108,7 +108,7 @@ namespace TelsaVia {
         /// <summary>
         /// Both buttons depend only on whether a report text exists.
         /// </summary>
-        void Refresh2() { send.Enabled = save.Enabled = reportText != ""; }
+        void RefreshButtons() { send.Enabled = save.Enabled = reportText != ""; }
 
         void Say(string s, Color c) { status.Text = s; status.ForeColor = c; }
 
@@ -128,7 +128,7 @@ namespace TelsaVia {
                     report.SelectionStart = 0;
                     report.ScrollToCaret();
                     Say("Read it over, add a note if you like, then Save to Desktop and e-mail the file to us.", Dim);
-                    Refresh2();
+                    RefreshButtons();
                 }));
             } catch { /* the form has closed */ }
         }
@@ -173,12 +173,12 @@ namespace TelsaVia {
                 GpuData gpu = hub.Gpu;
                 // This has three states: not checked yet, installed is an empty string (not
                 // installed), or installed with a running or stopped flag.
-                string ipc = !hub.Pawn.CheckedOnce ? "not checked yet"
-                             : hub.Pawn.Installed == "" ? "NOT installed"
-                             : (hub.Pawn.Running ? "installed, running" : "installed, NOT running") + " (" + hub.Pawn.Installed + ")";
+                string pawnio = !hub.Pawn.CheckedOnce ? "not checked yet"
+                                : hub.Pawn.Installed == "" ? "NOT installed"
+                                : (hub.Pawn.Running ? "installed, running" : "installed, NOT running") + " (" + hub.Pawn.Installed + ")";
 
                 H(x, "SANITY H.U.D.");
-                x.AppendLine("  Version 0.12.0   Running as admin: " + hub.Sys.IsAdmin + "   PawnIO: " + ipc);
+                x.AppendLine("  Version 0.12.0   Running as admin: " + hub.Sys.IsAdmin + "   PawnIO: " + pawnio);
                 // The 4:1 test cross-multiplies integers to avoid a float ratio. 1920 x 480 gives
                 // 921600 = 921600, and any exact 4:1 size such as 3840 x 960 also passes.
                 x.AppendLine("  Panel screen: " + deckBounds.Width + " x " + deckBounds.Height + (deckBounds.Width*480==deckBounds.Height*1920 ? "  (4:1, fits)" : "  (made for 1920 x 480: picture is stretched)"));

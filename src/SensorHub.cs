@@ -487,7 +487,7 @@ namespace TelsaVia {
                     var query = "SELECT * FROM MSFT_PhysicalDisk";
                     var scope = new ManagementScope(@"\\.\root\Microsoft\Windows\Storage");
                     scope.Connect();
-                    var byLetter = new Dictionary<string, Tuple<string, string, int, int, int>>();
+                    var byDisk = new Dictionary<string, Tuple<string, string, int, int, int>>();
                     var newInternal = new HashSet<int>();
                     var newDrives = new Dictionary<char, int>();
                     using (var se = new ManagementObjectSearcher(scope, new ObjectQuery(query)))
@@ -515,7 +515,7 @@ namespace TelsaVia {
                             } catch { }
                             // A temperature of 0 is treated as no reading.
                             if (temp == 0) temp = -1;
-                            byLetter[num] = Tuple.Create(model, health, temp, wear, hours);
+                            byDisk[num] = Tuple.Create(model, health, temp, wear, hours);
                         }
 
                     using (var pe = new ManagementObjectSearcher(scope, new ObjectQuery("SELECT DiskNumber, DriveLetter FROM MSFT_Partition")))
@@ -524,8 +524,8 @@ namespace TelsaVia {
                             char L = Convert.ToChar(part["DriveLetter"]); if (L == 0 || L == ' ') continue;
                             string num = Convert.ToString(part["DiskNumber"]);
                             int dn; if (int.TryParse(num, out dn)) newDrives[char.ToUpperInvariant(L)] = dn;
-                            Tuple<string, string, int, int, int> dt;
-                            if (byLetter.TryGetValue(num, out dt)) map[char.ToUpperInvariant(L) + ":"] = dt;
+                            Tuple<string, string, int, int, int> info;
+                            if (byDisk.TryGetValue(num, out info)) map[char.ToUpperInvariant(L) + ":"] = info;
                         }
                     // internalDisks is locked separately because it is read outside Sync by the
                     // hardware error check.

@@ -127,14 +127,14 @@ namespace TelsaVia
                             if (double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out ppr)) s.PowerPeakRate = Math.Max(0, ppr);
                             break;
                         case "power_peak_hours":
-                            string[] pr2 = v.Split('-');
-                            if (pr2.Length == 2)
+                            string[] hours = v.Split('-');
+                            if (hours.Length == 2)
                             {
                                 // Each bound falls back to its default on its own. Start is
                                 // limited to 0-23 and end to 1-24 so that 24 can close at
                                 // midnight; start >= end gives no peak hours.
-                                s.PeakStart = Clamp(Int(pr2[0].Trim(), 16), 0, 23);
-                                s.PeakEnd = Clamp(Int(pr2[1].Trim(), 19), 1, 24);
+                                s.PeakStart = Clamp(Int(hours[0].Trim(), 16), 0, 23);
+                                s.PeakEnd = Clamp(Int(hours[1].Trim(), 19), 1, 24);
                             }
                             break;
                         // Anything except "0" or "false" keeps weekday-only mode on.

@@ -39,17 +39,17 @@ namespace LibreHardwareMonitor.Hardware
             string root = Environment.GetEnvironmentVariable("STANDIN_HWMON");
             if (string.IsNullOrEmpty(root)) root = "/sys/class/hwmon";
             var list = new List<IHardware>();
-            var superIo = new List<IHardware>();
+            var boardChips = new List<IHardware>();
             foreach (string dir in Directory.GetDirectories(root).OrderBy(d => d, StringComparer.Ordinal))
             {
                 string name = HwmonHardware.ReadText(Path.Combine(dir, "name"));
                 if (name == null) continue;
                 var type = TypeOf(name);
-                if (type == HardwareType.SuperIO || type == HardwareType.EmbeddedController) { if (IsMotherboardEnabled) superIo.Add(new HwmonHardware(dir, name, type)); continue; }
+                if (type == HardwareType.SuperIO || type == HardwareType.EmbeddedController) { if (IsMotherboardEnabled) boardChips.Add(new HwmonHardware(dir, name, type)); continue; }
                 bool on = type == HardwareType.Cpu ? IsCpuEnabled : type == HardwareType.Storage ? IsStorageEnabled : IsGpuEnabled;
                 if (on) list.Add(new HwmonHardware(dir, name, type));
             }
-            if (superIo.Count > 0) list.Add(new HwmonHardware(null, "Motherboard", HardwareType.Motherboard, superIo.ToArray()));
+            if (boardChips.Count > 0) list.Add(new HwmonHardware(null, "Motherboard", HardwareType.Motherboard, boardChips.ToArray()));
             Hardware = list;
         }
 
