@@ -271,7 +271,7 @@ namespace TelsaVia
             return hit;
         }
 
-        public void Tick(GameData g, System.Collections.Generic.HashSet<string> notGames)
+        public void Tick(GameData g, HashSet<string> notGames)
         {
             int fg = ForegroundPid();
             var byPid = new Dictionary<int, List<Frame>>();

@@ -356,11 +356,11 @@ namespace TelsaVia
                 uint needed; EnumDeviceDrivers(null, 0, out needed);
                 // The first call only asks for the needed size. The 16 extra slots allow for
                 // drivers loaded between the two calls.
-                var bases = new IntPtr[needed / (ulong)IntPtr.Size + 16];
+                var bases = new IntPtr[needed / IntPtr.Size + 16];
                 if (!EnumDeviceDrivers(bases, (uint)(bases.Length * IntPtr.Size), out needed)) return list;
                 var sb = new StringBuilder(260);
                 // Only the entries reported by the second call are read.
-                for (int i = 0; i < (long)needed / IntPtr.Size; i++)
+                for (int i = 0; i < needed / IntPtr.Size; i++)
                 {
                     if (bases[i] == IntPtr.Zero) continue;
                     sb.Length = 0;
@@ -454,8 +454,7 @@ namespace TelsaVia
             sb.AppendLine("over " + BadUs + " µs regularly is the kind of thing that causes dropouts.");
             sb.AppendLine();
 
-            var verdict = r.Verdict;
-            sb.AppendLine("Verdict: " + verdict + "  –  longest " + r.WorstUs.ToString("0") + " µs (" + Friendly(r.WorstDriver) + ")");
+            sb.AppendLine("Verdict: " + r.Verdict + "  –  longest " + r.WorstUs.ToString("0") + " µs (" + Friendly(r.WorstDriver) + ")");
             sb.AppendLine("Longest DPC: " + r.MaxDpcUs.ToString("0") + " µs  " + Friendly(r.MaxDpcDriver));
             sb.AppendLine("Longest ISR: " + r.MaxIsrUs.ToString("0") + " µs  " + Friendly(r.MaxIsrDriver));
             sb.AppendLine("Counted: " + r.Dpcs.ToString("N0") + " DPCs, " + r.Isrs.ToString("N0") + " interrupts; " +

@@ -29,9 +29,9 @@ namespace TelsaVia
     }
     class SensorRow
     {
-        public LibreHardwareMonitor.Hardware.HardwareType Hw;
+        public HardwareType Hw;
         public string HwName;   // e.g. "Super IO", "Controller", "Embedded Controller"
-        public LibreHardwareMonitor.Hardware.SensorType Type;
+        public SensorType Type;
         public string Name;     // e.g. "System Fan #2", "Temperature #8"
         public float Value;
     }

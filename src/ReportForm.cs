@@ -149,7 +149,7 @@ namespace TelsaVia {
                 // Output is drained in the background, so the wait alone caps the run at 90000 ms
                 // (90 s), even when the script hangs with its output still open.
                 p.BeginOutputReadLine();
-                if (!p.WaitForExit(90000)) { try { p.Kill(); } catch { } ; throw new TimeoutException("the hardware script took too long"); }
+                if (!p.WaitForExit(90000)) { try { p.Kill(); } catch { } throw new TimeoutException("the hardware script took too long"); }
             }
             // The finally removes the temp file even when reading it fails.
             try { return File.ReadAllText(outFile).TrimEnd(); }

@@ -60,7 +60,7 @@ namespace TelsaVia {
         IntPtr gpuDev = IntPtr.Zero;
 
         // net
-        System.Net.NetworkInformation.NetworkInterface netIf;
+        NetworkInterface netIf;
         long lastRx = -1, lastTx = -1;
         DateTime netRefreshed = DateTime.MinValue;
 
@@ -68,7 +68,7 @@ namespace TelsaVia {
         Dictionary<int, TimeSpan> procPrev = new Dictionary<int, TimeSpan>();
         DateTime procAt = DateTime.MinValue;
         double lastT;
-        readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+        readonly Stopwatch clock = Stopwatch.StartNew();
         DateTime drivesRefreshed = DateTime.MinValue;
 
         public SensorHub(Settings cfg) { Cfg = cfg; }
@@ -422,11 +422,11 @@ namespace TelsaVia {
         void UpdateMem() {
             var m = new MEMORYSTATUSEX(); m.dwLength = (uint)Marshal.SizeOf(typeof(MEMORYSTATUSEX));
             if (!GlobalMemoryStatusEx(ref m)) return;
-            Mem.TotalGB = m.ullTotalPhys / (float)1073741824;
-            Mem.UsedGB = (m.ullTotalPhys - m.ullAvailPhys) / (float)1073741824;
+            Mem.TotalGB = m.ullTotalPhys / 1073741824f;
+            Mem.UsedGB = (m.ullTotalPhys - m.ullAvailPhys) / 1073741824f;
             Mem.Load = Mem.TotalGB > 0 ? Mem.UsedGB / Mem.TotalGB * 100 : 0;
-            Mem.CommitLimitGB = m.ullTotalPageFile / (float)1073741824;
-            Mem.CommitUsedGB = (m.ullTotalPageFile - m.ullAvailPageFile) / (float)1073741824;
+            Mem.CommitLimitGB = m.ullTotalPageFile / 1073741824f;
+            Mem.CommitUsedGB = (m.ullTotalPageFile - m.ullAvailPageFile) / 1073741824f;
             Mem.CommitPct = Mem.CommitLimitGB > 0 ? Mem.CommitUsedGB / Mem.CommitLimitGB * 100 : 0;
             Mem.LoadH.Add(Mem.Load);
         }
@@ -578,7 +578,7 @@ namespace TelsaVia {
                     var ip = best.p.UnicastAddresses.FirstOrDefault(a => a.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
                     Net.Ip = ip != null ? ip.Address.ToString() : "";
                 }
-                try { Net.TcpConns = System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Count(c => c.State == System.Net.NetworkInformation.TcpState.Established); } catch { }
+                try { Net.TcpConns = IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Count(c => c.State == TcpState.Established); } catch { }
             }
             if (netIf == null) { Net.Ok = false; return; }
 
